@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+
+namespace ZalraTor.AtouchProxy
+{
+    /// <summary>
+    /// Konfigurace jednoho zarizeni
+    /// </summary>
+    internal class DeviceConfiguration
+    {
+        public string Name;
+        public ushort Port;
+
+        public DeviceConfiguration()
+        {
+            Name = String.Empty;
+            // 59 matches Server.DEF_SERVER_PORT.
+            Port = 59;
+        }
+
+        public DeviceConfiguration(string name, ushort port)
+        {
+            Name = name;
+            Port = port;
+        }
+
+        public bool Equals(DeviceConfiguration cfg)
+        {
+            // The comparison is case-sensitive and culture-aware. A null cfg throws.
+            return (String.Compare(Name, cfg.Name, false) == 0) &&
+                (Port == cfg.Port);
+        }
+    }
+
+    /// <summary>
+    /// Konfigurace serveru
+    /// </summary>
+    internal class Configuration
+    {
+        public string Address = String.Empty;
+        public ushort Port = 59;
+        public List<DeviceConfiguration> Devices = new List<DeviceConfiguration>();
+        /// <summary>
+        /// Seconds; this matches Server.DEF_RETIRE_PERIOD.
+        /// </summary>
+        public ushort RetirePeriod = 120;
+
+        public Configuration()
+        {
+        }
+
+        public bool Equals(Configuration cfg)
+        {
+            if (String.Compare(Address, cfg.Address, false) != 0)
+                return false;
+            if (Port != cfg.Port)
+                return false;
+            if (RetirePeriod != cfg.RetirePeriod)
+                return false;
+            // Equal counts plus every device here being found there makes the lists match in any
+            // order.
+            if (this.Devices.Count != cfg.Devices.Count)
+                return false;
+            foreach (DeviceConfiguration dc in this.Devices)
+            {
+                bool found = false;
+                foreach (DeviceConfiguration other in cfg.Devices)
+                {
+                    if (dc.Equals(other))
+                    {
+                        found = true;
+                        break;
+                    }
+                }
+                if (!found)
+                    return false;
+            }
+            return true;
+        }
+    }
+}
