@@ -1,0 +1,97 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Xunit;
+using R = ZalraTor.AtouchProxy.Properties.Resources;
+
+namespace ZalraTor.AtouchProxy.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void FirstStartWritesDefaultsAndLogsIt()
+        {
+            string home = TestEnv.NewAppPath();
+            var proc = TestEnv.StartProgram(home, "");
+            try
+            {
+                string dir = Path.Combine(home, "AtouchProxy");
+                Program.AppLog = Path.Combine(dir, "AtouchProxyLog");
+                // The empty address is logged by Start, after the configuration is written.
+                TestEnv.WaitFor(() =>
+                {
+                    Program.LOG = new Log();
+                    Program.LOG.Init();
+                    return TestEnv.Logged(Log.LogCategory.lgtError, String.Format(R.errStartAddress, ""));
+                });
+                Assert.True(TestEnv.Logged(Log.LogCategory.lgtInfo, R.errFirstStart));
+                Assert.False(proc.HasExited);
+
+                Server srv = new Server(false);
+                Assert.Equal(Server.ServerState.ssOK, srv.ReadFromFile(Path.Combine(dir, "AtouchProxyConfig.xml"), false));
+                Configuration cfg = new Configuration();
+                srv.GetConfiguration(ref cfg);
+                Assert.True(cfg.Equals(new Configuration()));
+            }
+            finally
+            {
+                proc.Kill();
+                proc.WaitForExit();
+            }
+        }
+
+        [Fact]
+        public void LaterStartListensOnTheDevicePorts()
+        {
+            TestEnv.NewAppPath();
+            int p1 = TestEnv.FreeUdpPort(), p2 = TestEnv.FreeUdpPort();
+            string longName = new string('č', 128);
+            TestEnv.WriteConfig("127.0.0.1", 6000, 0, String.Format(
+                "<Device port=\"{0}\">A</Device><Device port=\"{1}\">{2}</Device>", p1, p2, longName));
+            Server srv = new Server(false);
+            Assert.Equal(Server.ServerState.ssOK, srv.ReadFromFile(Program.AppConfig, true));
+            Assert.True(TestEnv.Logged(Log.LogCategory.lgtWarning, String.Format(R.errNameToLenght, longName)));
+            Configuration cfg = new Configuration();
+            srv.GetConfiguration(ref cfg);
+            Assert.Equal(1, cfg.RetirePeriod);
+            Assert.Equal(2, cfg.Devices.Count);
+
+            srv.Start();
+            try
+            {
+                Assert.Equal(Server.ServerState.ssOK, srv.State);
+                Assert.True(TestEnv.Logged(Log.LogCategory.lgtInfo, String.Format(R.infoStart, 2)));
+                foreach (int port in new[] { p1, p2 })
+                    Assert.Throws<SocketException>(() => TestEnv.TakePort(port).Close());
+            }
+            finally
+            {
+                srv.Stop();
+            }
+            TestEnv.TakePort(p1).Close();
+        }
+
+        [Theory]
+        [InlineData(null, "ssFileIO", "errConfigNoFile")]
+        [InlineData("<AtouchProxyConfig><ProxyServer>", "ssFileIO", "errConfigReadFile")]
+        [InlineData("<AtouchProxyConfig><ProxyServer><Port>59</Port></ProxyServer></AtouchProxyConfig>", "ssFileStructure", "/ProxyServer/Address")]
+        [InlineData("<AtouchProxyConfig><ProxyServer><Address>h</Address><Port>65536</Port></ProxyServer></AtouchProxyConfig>", "ssFileStructure", "/ProxyServer/Port")]
+        [InlineData("<AtouchProxyConfig><ProxyServer><Address>h</Address><Port>59</Port></ProxyServer><Devices><Device>A</Device></Devices></AtouchProxyConfig>", "ssFileStructure", "/ProxyServer/Device[Port]")]
+        [InlineData("<AtouchProxyConfig><ProxyServer><Address>h</Address><Port>59</Port></ProxyServer><Devices><Device port=\"5000\"> </Device></Devices></AtouchProxyConfig>", "ssFileStructure", "/ProxyServer/Device[Name]")]
+        [InlineData("<AtouchProxyConfig><ProxyServer><Address>h</Address><Port>59</Port></ProxyServer><Devices><Device port=\"5000\">A</Device><Device port=\"5001\">A</Device></Devices></AtouchProxyConfig>", "ssFileStructure", "errConfigDuplDevice")]
+        public void BadConfigurationIsRefusedAndLogged(string xml, string state, string logged)
+        {
+            TestEnv.NewAppPath();
+            if (xml != null)
+                File.WriteAllText(Program.AppConfig, xml);
+            Server srv = new Server(false);
+            Assert.Equal(state, srv.ReadFromFile(Program.AppConfig, true).ToString());
+            Log.Record rec = Assert.Single(Program.LOG.Msgs);
+            Assert.Equal(Log.LogCategory.lgtFatal, rec.Category);
+            string text = logged.StartsWith("/") ? String.Format(R.errConfigBadStrucure, logged) : R.ResourceManager.GetString(logged);
+            Assert.StartsWith(text.Split('{')[0], rec.Text);
+        }
+    }
+}
