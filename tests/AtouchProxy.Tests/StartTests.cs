@@ -18,14 +18,8 @@ namespace ZalraTor.AtouchProxy.Tests
             try
             {
                 string dir = Path.Combine(home, "AtouchProxy");
-                Program.AppLog = Path.Combine(dir, "AtouchProxyLog");
                 // The empty address is logged by Start, after the configuration is written.
-                TestEnv.WaitFor(() =>
-                {
-                    Program.LOG = new Log();
-                    Program.LOG.Init();
-                    return TestEnv.Logged(Log.LogCategory.lgtError, String.Format(R.errStartAddress, ""));
-                });
+                TestEnv.WaitFor(() => TestEnv.ChildLogged(home, Log.LogCategory.lgtError, String.Format(R.errStartAddress, "")));
                 Assert.True(TestEnv.Logged(Log.LogCategory.lgtInfo, R.errFirstStart));
                 Assert.False(proc.HasExited);
 

@@ -84,6 +84,32 @@ namespace ZalraTor.AtouchProxy.Tests
             return Process.Start(psi);
         }
 
+        /// <summary>
+        /// Reads the log of a program started by StartProgram into Program.LOG.
+        /// </summary>
+        internal static bool ChildLogged(string dataHome, Log.LogCategory cat, string text)
+        {
+            Program.AppLog = Path.Combine(dataHome, "AtouchProxy", "AtouchProxyLog");
+            Program.LOG = new Log();
+            Program.LOG.Init();
+            return Logged(cat, text);
+        }
+
+        /// <summary>
+        /// Starts the built program on a configuration of 127.0.0.1:serverPort and one device,
+        /// and waits until the device listens.
+        /// </summary>
+        internal static Process StartRelay(string args, int serverPort, int retire, string name, int devicePort)
+        {
+            string home = NewAppPath();
+            Program.AppConfig = Path.Combine(home, "AtouchProxy", "AtouchProxyConfig.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(Program.AppConfig));
+            WriteConfig("127.0.0.1", serverPort, retire, String.Format("<Device port=\"{0}\">{1}</Device>", devicePort, name));
+            Process proc = StartProgram(home, args);
+            WaitFor(() => ChildLogged(home, Log.LogCategory.lgtInfo, String.Format(Properties.Resources.infoStart, 1)));
+            return proc;
+        }
+
         internal static void WaitFor(Func<bool> done)
         {
             for (int i = 0; i < 300 && !done(); i++)
