@@ -30,6 +30,7 @@ namespace Zalrator.ExtendedCSharpItems.ExtGrid
             {
                 editMode = value;
                 base.EditMode = DataGridViewEditMode.EditProgrammatically;
+                ReadOnly = true;
             }
         }
 

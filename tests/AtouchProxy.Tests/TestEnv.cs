@@ -50,6 +50,33 @@ namespace ZalraTor.AtouchProxy.Tests
             return Program.AppConfig;
         }
 
+        /// <summary>
+        /// Starts the server on a configuration file and puts it in the tray, as Main does.
+        /// </summary>
+        internal static void StartAsMain(string address, int port, string devices)
+        {
+            NewAppPath();
+            WriteConfig(address, port, 120, devices);
+            Program.appctx = new APContext();
+            Program.SRV = new Server(false);
+            Program.SRV.ReadFromFile(Program.AppConfig, true);
+            Program.SRV.Start();
+            Program.UpdateSysTray();
+        }
+
+        internal static void StopAsMain()
+        {
+            Program.SRV.Stop();
+            Program.SRV = null;
+            Program.appctx.Exit();
+            Program.appctx = null;
+        }
+
+        internal static T Field<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
         internal static bool Logged(Log.LogCategory cat, string text)
         {
             return Program.LOG.Msgs.Exists(r => r.Category == cat && r.Text == text);
