@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using Xunit;
 using R = ZalraTor.AtouchProxy.Properties.Resources;
 
@@ -86,6 +84,41 @@ namespace ZalraTor.AtouchProxy.Tests
             Assert.Equal(Log.LogCategory.lgtFatal, rec.Category);
             string text = logged.StartsWith("/") ? String.Format(R.errConfigBadStrucure, logged) : R.ResourceManager.GetString(logged);
             Assert.StartsWith(text.Split('{')[0], rec.Text);
+        }
+
+        [Fact]
+        public void StartEndsInAnErrorStateOnABadAddressOrATakenPort()
+        {
+            TestEnv.NewAppPath();
+            int low = TestEnv.FreeUdpPort(), high = TestEnv.FreeUdpPort();
+            if (low > high) { int t = low; low = high; high = t; }
+            string devices = String.Format("<Device port=\"{0}\">A</Device><Device port=\"{1}\">B</Device>", low, high);
+            Program.appctx = new APContext();
+            try
+            {
+                TestEnv.WriteConfig("no.such.host.invalid", 6000, 120, devices);
+                Program.SRV = new Server(false);
+                Program.SRV.ReadFromFile(Program.AppConfig, true);
+                Program.SRV.Start();
+                Assert.Equal(Server.ServerState.ssAddress, Program.SRV.State);
+
+                TestEnv.WriteConfig("127.0.0.1", 6000, 120, devices);
+                Program.SRV = new Server(false);
+                Program.SRV.ReadFromFile(Program.AppConfig, true);
+                using (TestEnv.TakePort(high))
+                    Program.SRV.Start();
+                Assert.Equal(Server.ServerState.ssSocket, Program.SRV.State);
+                // The device that had started is closed again.
+                TestEnv.TakePort(low).Close();
+                Program.UpdateSysTray();
+                Assert.Equal(R.trayTextErrComm, Program.appctx.trayIcon.Text);
+            }
+            finally
+            {
+                Program.appctx.Exit();
+                Program.appctx = null;
+                Program.SRV = null;
+            }
         }
     }
 }

@@ -1,4 +1,6 @@
+using System;
 using System.Diagnostics;
+using System.Threading;
 using Xunit;
 using R = ZalraTor.AtouchProxy.Properties.Resources;
 
@@ -21,11 +23,11 @@ namespace ZalraTor.AtouchProxy.Tests
             using (Process proc = TestEnv.StartProgram(home, ""))
             try
             {
-                TestEnv.WaitFor(() => TestEnv.ChildLogged(home, Log.LogCategory.lgtError, string.Format(R.errStartAddress, "")));
-                System.Threading.Thread.Sleep(1000);
+                TestEnv.WaitFor(() => TestEnv.ChildLogged(home, Log.LogCategory.lgtError, String.Format(R.errStartAddress, "")));
+                Thread.Sleep(1000);
                 // The menu opens below the pointer: "Open", a separator, then "Exit".
                 Run("xdotool", "mousemove 12 12 click 3");
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
                 Run("xdotool", "mousemove 40 55 click 1");
                 Assert.True(proc.WaitForExit(10000));
                 Assert.True(TestEnv.ChildLogged(home, Log.LogCategory.lgtInfo, R.infoStop));
