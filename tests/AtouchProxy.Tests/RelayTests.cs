@@ -28,28 +28,38 @@ namespace ZalraTor.AtouchProxy.Tests
             return ((IPEndPoint)u.Client.LocalEndPoint).Port;
         }
 
-        private static IPEndPoint Loopback(int port)
+        /// <summary>
+        /// Runs body with the server, the application and the device "AB" of a started program.
+        /// </summary>
+        private static void WithRelay(string args, int retire, Action<UdpClient, UdpClient, IPEndPoint> body)
         {
-            return new IPEndPoint(IPAddress.Loopback, port);
+            int dev = TestEnv.FreeUdpPort();
+            using (UdpClient server = Endpoint(), app = Endpoint())
+            using (Process proc = TestEnv.StartRelay(args, Port(server), retire, "AB", dev))
+            try
+            {
+                body(server, app, new IPEndPoint(IPAddress.Loopback, dev));
+            }
+            finally
+            {
+                proc.Kill();
+            }
         }
 
         [Fact]
         public void FrameGoesToTheServerAndTheReplyComesBack()
         {
-            int dev = TestEnv.FreeUdpPort();
-            using (UdpClient server = Endpoint(), app = Endpoint())
-            using (Process proc = TestEnv.StartRelay("", Port(server), 120, "AB", dev))
-            try
+            WithRelay("", 120, (server, app, device) =>
             {
-                app.Send(Frame, 13, Loopback(dev));
-                app.Send(Frame, Frame.Length, Loopback(dev));
+                app.Send(Frame, 13, device);
+                app.Send(Frame, Frame.Length, device);
                 IPEndPoint nat = null;
                 byte[] sent = server.Receive(ref nat);
                 byte[] expected = Frame.Take(14).Concat(new byte[] { 2, (byte)'A', (byte)'B' }).Concat(Frame.Skip(14)).ToArray();
                 expected[4] = (byte)~expected[4];
                 expected[5] = (byte)~expected[5];
                 Assert.Equal(expected, sent);
-                Assert.NotEqual(dev, nat.Port);
+                Assert.NotEqual(device.Port, nat.Port);
 
                 byte[] otherName = (byte[])sent.Clone();
                 otherName[16] = (byte)'X';
@@ -59,61 +69,43 @@ namespace ZalraTor.AtouchProxy.Tests
                 server.Send(sent, sent.Length, nat);
                 IPEndPoint from = null;
                 Assert.Equal(Frame, app.Receive(ref from));
-                Assert.Equal(dev, from.Port);
-            }
-            finally
-            {
-                proc.Kill();
-            }
+                Assert.Equal(device.Port, from.Port);
+            });
         }
 
         [Fact]
         public void TransparentModePassesFramesUnchanged()
         {
-            int dev = TestEnv.FreeUdpPort();
-            using (UdpClient server = Endpoint(), app = Endpoint())
-            using (Process proc = TestEnv.StartRelay("-T", Port(server), 120, "AB", dev))
-            try
+            WithRelay("-T", 120, (server, app, device) =>
             {
                 Assert.True(TestEnv.Logged(Log.LogCategory.lgtDebug, R.infoTransparent));
-                app.Send(Frame, Frame.Length, Loopback(dev));
+                app.Send(Frame, Frame.Length, device);
                 IPEndPoint nat = null;
                 Assert.Equal(Frame, server.Receive(ref nat));
                 server.Send(Frame, Frame.Length, nat);
                 IPEndPoint from = null;
                 Assert.Equal(Frame, app.Receive(ref from));
-                Assert.Equal(dev, from.Port);
-            }
-            finally
-            {
-                proc.Kill();
-            }
+                Assert.Equal(device.Port, from.Port);
+            });
         }
 
         [Fact]
         public void IdleMappingIsRetired()
         {
-            int dev = TestEnv.FreeUdpPort();
-            using (UdpClient server = Endpoint(), app = Endpoint())
-            using (Process proc = TestEnv.StartRelay("", Port(server), 1, "AB", dev))
-            try
+            WithRelay("", 1, (server, app, device) =>
             {
                 IPEndPoint first = null, again = null, later = null;
-                app.Send(Frame, Frame.Length, Loopback(dev));
+                app.Send(Frame, Frame.Length, device);
                 server.Receive(ref first);
-                app.Send(Frame, Frame.Length, Loopback(dev));
+                app.Send(Frame, Frame.Length, device);
                 server.Receive(ref again);
                 Assert.Equal(first.Port, again.Port);
 
                 Thread.Sleep(3500);
-                app.Send(Frame, Frame.Length, Loopback(dev));
+                app.Send(Frame, Frame.Length, device);
                 server.Receive(ref later);
                 Assert.NotEqual(first.Port, later.Port);
-            }
-            finally
-            {
-                proc.Kill();
-            }
+            });
         }
     }
 }
