@@ -57,18 +57,20 @@ namespace ZalraTor.AtouchProxy
                 return false;
             if (RetirePeriod != cfg.RetirePeriod)
                 return false;
-            // Equal counts plus every device here being found there makes the lists match in any
-            // order.
+            // Equal counts plus every device here being found there, each match used once, makes
+            // the lists match in any order.
             if (this.Devices.Count != cfg.Devices.Count)
                 return false;
+            List<DeviceConfiguration> rest = new List<DeviceConfiguration>(cfg.Devices);
             foreach (DeviceConfiguration dc in this.Devices)
             {
                 bool found = false;
-                foreach (DeviceConfiguration other in cfg.Devices)
+                foreach (DeviceConfiguration other in rest)
                 {
                     if (dc.Equals(other))
                     {
                         found = true;
+                        rest.Remove(other);
                         break;
                     }
                 }

@@ -117,8 +117,14 @@ namespace ZalraTor.AtouchProxy
             byte[] frame = null;
             if (UDP != null)
             {
-                frame = UDP.EndReceive(ar, ref peerEP);
-                UDP.BeginReceive(innercallback, this);
+                try
+                {
+                    frame = UDP.EndReceive(ar, ref peerEP);
+                }
+                finally
+                {
+                    UDP.BeginReceive(innercallback, this);
+                }
             }
             return frame;
         }

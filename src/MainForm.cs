@@ -669,6 +669,7 @@ namespace ZalraTor.AtouchProxy
 				if (Encoding.UTF8.GetByteCount(neu.Name) > 255) {
 					MessageBox.Show(String.Format(Properties.Resources.errNameToLenght, neu.Name), Properties.Resources.txtAppName,
 														MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+					return;
 				}
 				// An unchanged result leaves the row and the changed flag untouched.
 				if (orig.Equals(neu))

@@ -182,7 +182,8 @@ namespace ZalraTor.AtouchProxy
 			return false;
 		}
         /// <summary>
-        /// Re-arms the receive straight after EndReceive so the socket keeps listening; returns
+        /// Re-arms the receive straight after EndReceive, also when EndReceive throws (such as a
+        /// reset after a send to an unreachable port), so the socket keeps listening; returns
         /// null once the item has been disposed.
         /// </summary>
         internal Byte[] GetFrameAndContinue(ref IPEndPoint peerEP, IAsyncResult ar)
@@ -190,8 +191,14 @@ namespace ZalraTor.AtouchProxy
             Byte[] pkt = null;
             if (UDP != null)
             {
-                pkt     = UDP.EndReceive(ar, ref peerEP);
-				UDP.BeginReceive(outercallback, this);
+                try
+                {
+                    pkt     = UDP.EndReceive(ar, ref peerEP);
+                }
+                finally
+                {
+                    UDP.BeginReceive(outercallback, this);
+                }
             }
             return pkt;
         }
