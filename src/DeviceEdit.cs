@@ -3,7 +3,7 @@ using System.Windows.Forms;
 namespace ZalraTor.AtouchProxy
 {
     /// <summary>
-    /// Edits one DeviceConfiguration. The "address" box holds the device name.
+    /// Edits one DeviceConfiguration.
     /// </summary>
     internal class DeviceEdit : Form
     {
@@ -24,8 +24,8 @@ namespace ZalraTor.AtouchProxy
             this.btnOK1 = new System.Windows.Forms.Button();
             this.inpPort = new Zalrator.ExtendedCSharpItems.Controls.NumberBox();
             this.lblPort = new System.Windows.Forms.Label();
-            this.inpAddress = new System.Windows.Forms.TextBox();
-            this.lblAddress = new System.Windows.Forms.Label();
+            this.inpName = new System.Windows.Forms.TextBox();
+            this.lblName = new System.Windows.Forms.Label();
             this.SuspendLayout();
             // 
             // btnCancel1
@@ -70,24 +70,24 @@ namespace ZalraTor.AtouchProxy
             this.lblPort.TabIndex = 2;
             this.lblPort.Text = "&Port:";
             // 
-            // inpAddress
+            // inpName
             // 
-            this.inpAddress.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
+            this.inpName.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.inpAddress.Location = new System.Drawing.Point(93, 6);
-            this.inpAddress.MaxLength = 255;
-            this.inpAddress.Name = "inpAddress";
-            this.inpAddress.Size = new System.Drawing.Size(219, 20);
-            this.inpAddress.TabIndex = 1;
+            this.inpName.Location = new System.Drawing.Point(93, 6);
+            this.inpName.MaxLength = 255;
+            this.inpName.Name = "inpName";
+            this.inpName.Size = new System.Drawing.Size(219, 20);
+            this.inpName.TabIndex = 1;
             // 
-            // lblAddress
+            // lblName
             // 
-            this.lblAddress.AutoSize = true;
-            this.lblAddress.Location = new System.Drawing.Point(6, 9);
-            this.lblAddress.Name = "lblAddress";
-            this.lblAddress.Size = new System.Drawing.Size(65, 13);
-            this.lblAddress.TabIndex = 0;
-            this.lblAddress.Text = "Identifikátor:";
+            this.lblName.AutoSize = true;
+            this.lblName.Location = new System.Drawing.Point(6, 9);
+            this.lblName.Name = "lblName";
+            this.lblName.Size = new System.Drawing.Size(65, 13);
+            this.lblName.TabIndex = 0;
+            this.lblName.Text = "Identifikátor:";
             // 
             // DeviceEdit
             // 
@@ -100,8 +100,8 @@ namespace ZalraTor.AtouchProxy
             this.Controls.Add(this.btnOK1);
             this.Controls.Add(this.inpPort);
             this.Controls.Add(this.lblPort);
-            this.Controls.Add(this.inpAddress);
-            this.Controls.Add(this.lblAddress);
+            this.Controls.Add(this.inpName);
+            this.Controls.Add(this.lblName);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
             this.MaximizeBox = false;
             this.MinimizeBox = false;
@@ -120,8 +120,8 @@ namespace ZalraTor.AtouchProxy
         private Button btnOK1;
         private NumberBox inpPort;
         private Label lblPort;
-        private TextBox inpAddress;
-        private Label lblAddress;
+        private TextBox inpName;
+        private Label lblName;
 
 
         internal DeviceEdit()
@@ -134,14 +134,14 @@ namespace ZalraTor.AtouchProxy
             get
             {
                 // The port box is set up for 1..65535, which fits ushort.
-                return new DeviceConfiguration(inpAddress.Text, (ushort)inpPort.Value);
+                return new DeviceConfiguration(inpName.Text, (ushort)inpPort.Value);
             }
             set
             {
                 // MaxLength 255 counts characters, not UTF-8 bytes, so a name can still exceed 255
                 // bytes.
-                inpAddress.Text = value.Name;
-                inpPort.Value = (uint)value.Port;
+                inpName.Text = value.Name;
+                inpPort.Value = value.Port;
             }
         }
 

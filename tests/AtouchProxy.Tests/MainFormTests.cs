@@ -84,7 +84,7 @@ namespace ZalraTor.AtouchProxy.Tests
         {
             return f =>
             {
-                f.Controls["inpAddress"].Text = name;
+                f.Controls["inpName"].Text = name;
                 f.Controls["inpPort"].Text = port.ToString();
             };
         }
