@@ -294,8 +294,7 @@ namespace ZalraTor.AtouchProxy
 				{
 					return;
 				}
-				SortedDictionary<UInt32, NATItem>.ValueCollection skeys = listInner.Values;
-				NATItem 		item	= skeys.ElementAt(iCheckIdx++);
+				NATItem 		item	= listInner.Values.ElementAt(iCheckIdx++);
 				if (item != null)
 				{
 					if (!item.IsActual(retireTime))
@@ -303,7 +302,6 @@ namespace ZalraTor.AtouchProxy
 						listInner.Remove(item.Key);
 						listOuter.Remove(item.PortOuter);
                         item.Dispose();
-						item  = null;
 					}
 				}
 			}
