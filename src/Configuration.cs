@@ -38,12 +38,12 @@ namespace ZalraTor.AtouchProxy
     internal class Configuration
     {
         public string Address = String.Empty;
-        public ushort Port = 59;
+        public ushort Port = Server.DEF_SERVER_PORT;
         public List<DeviceConfiguration> Devices = new List<DeviceConfiguration>();
         /// <summary>
-        /// Seconds; this matches Server.DEF_RETIRE_PERIOD.
+        /// Seconds.
         /// </summary>
-        public ushort RetirePeriod = 120;
+        public ushort RetirePeriod = Server.DEF_RETIRE_PERIOD;
 
         public Configuration()
         {

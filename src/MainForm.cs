@@ -666,7 +666,7 @@ namespace ZalraTor.AtouchProxy
 				DeviceConfiguration neu = frm.Value;
 				// The limit counts UTF-8 bytes, not characters. For example, 200 two-byte Czech
 				// letters make 400 bytes.
-				if (Encoding.UTF8.GetByteCount(neu.Name) > 255) {
+				if (Encoding.UTF8.GetByteCount(neu.Name) > Server.MAX_NAME_LEN) {
 					MessageBox.Show(String.Format(Properties.Resources.errNameToLenght, neu.Name), Properties.Resources.txtAppName,
 														MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 					return;

@@ -11,16 +11,15 @@ namespace ZalraTor.AtouchProxy
     /// </summary>
     internal class Server
     {
-        private const ushort DEF_SERVER_PORT = 59;
+        internal const ushort DEF_SERVER_PORT = 59;
         /// <summary>
         /// The name length travels in one byte, so 255 is the largest length that fits.
         /// </summary>
-        private const ushort MAX_NAME_LEN = 255;
+        internal const ushort MAX_NAME_LEN = 255;
         /// <summary>
-        /// Retire period is in seconds: 2 * 60 = 120 s. This matches the RetirePeriod default in
-        /// Configuration.
+        /// Retire period is in seconds: 2 * 60 = 120 s.
         /// </summary>
-        private const ushort DEF_RETIRE_PERIOD = 2 * 60;
+        internal const ushort DEF_RETIRE_PERIOD = 2 * 60;
 
         internal enum ServerState
         {
