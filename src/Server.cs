@@ -61,10 +61,9 @@ namespace ZalraTor.AtouchProxy
                 // GetFrameAndContinue, so no new receive is started.
                 if (!DEV.Running) return;
                 IPEndPoint peer = new IPEndPoint(IPAddress.None, 0);
-                byte[] frame;
                 // The next receive is already armed when this returns, before the frame is
                 // processed.
-                frame = DEV.GetFrameAndContinue(ref peer, ar);
+                byte[] frame = DEV.GetFrameAndContinue(ref peer, ar);
                 // Frames shorter than the 14-byte header are dropped in both modes.
                 if (frame.Length < 14) return;
                 //prevedeni komunikace
@@ -126,8 +125,7 @@ namespace ZalraTor.AtouchProxy
                 NATItem Item = ar.AsyncState as NATItem;
                 if (!Item.Running) return;
                 IPEndPoint peer = new IPEndPoint(IPAddress.None, 0);
-                byte[] frame;
-                frame = Item.GetFrameAndContinue(ref peer, ar);
+                byte[] frame = Item.GetFrameAndContinue(ref peer, ar);
                 // The device is looked up by the entry's inner port. If it is no longer
                 // configured, the reply is dropped.
                 Device DEV = DEVS.Find(Item.PortInner);
@@ -142,8 +140,7 @@ namespace ZalraTor.AtouchProxy
                         if (frame.Length < 15) //minimalni delka packetu
                             break;              //...tak typovy packet v NA mode...
                         byte[] data;
-                        int iNameLen;
-                        iNameLen = frame[14];
+                        int iNameLen = frame[14];
                         // The declared name must fit inside the frame.
                         if (frame.Length < 15 + iNameLen)
                             break;
