@@ -135,9 +135,9 @@ namespace ZalraTor.AtouchProxy
                 return;
             try
             {
-                IPEndPoint EP = new IPEndPoint(IPAddress.Loopback, appPort);
+                IPEndPoint appEP = new IPEndPoint(IPAddress.Loopback, appPort);
                 // The reply goes to the local application port. Send errors are ignored.
-                UDP.BeginSend(pkt, pkt.Length, EP, null, this);
+                UDP.BeginSend(pkt, pkt.Length, appEP, null, this);
             }
             catch
             { }
